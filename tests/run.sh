@@ -76,14 +76,16 @@ install_without_web_assembly_adds_only_factory()
     setup noweb && rm "$dir/VistaDB/VistaDB.NET20.Web.dll" && run && installed 1 0
 }
 
-uninstall_without_registry_changes_nothing()
+uninstall_without_setup_files_changes_nothing()
 {
-    setup noregistry && run && rm -rf "$dir/registry" && run /u &&
+    setup nosetup && run && rm "$dir/VistaDB/VistaDB.NET20.dll" && run /u &&
+    [[ $out == *"Could not find VistaDB.NET20.dll required for uninstall."* ]] && installed 1 1 &&
+    rm -rf "$dir/registry" && run /u &&
     [[ $out == *"Could not find registry entries required for uninstall."* ]] && installed 1 1
 }
 
 for test in install_adds_each_entry_once uninstall_removes_only_vistadb_entries xp64_reads_wow6432node_keys \
-    unknown_option_prints_usage install_without_web_assembly_adds_only_factory uninstall_without_registry_changes_nothing; do
+    unknown_option_prints_usage install_without_web_assembly_adds_only_factory uninstall_without_setup_files_changes_nothing; do
     if $test; then
         passed=$((passed + 1))
     else

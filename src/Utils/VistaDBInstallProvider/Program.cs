@@ -347,7 +347,11 @@ namespace InstallProvider
 
             Assembly provider = null;
             Type factory = null;
-            LoadProviderAssembly(providerPath, out provider, out factory);
+            if (!LoadProviderAssembly(providerPath, out provider, out factory))
+            {
+                Console.WriteLine("Could not find {0} required for uninstall.", ProviderFileName);
+                return;
+            }
 
             foreach (string framework in Frameworks)
             {
