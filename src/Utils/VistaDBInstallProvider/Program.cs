@@ -379,7 +379,7 @@ namespace InstallProvider
                     {
                         // remove LocalVistaDBDatabase connection string
                         XmlNode connectionStringNode =
-                            connectionStringsNode.SelectSingleNode(string.Format("add[@name='{0}']",
+                            connectionStringsNode.SelectSingleNode(string.Format(ConnectionStringXPath,
                                                                             DefaultConnectionStringName));
                         if (connectionStringNode != null)
                             connectionStringsNode.RemoveChild(connectionStringNode);
@@ -391,7 +391,7 @@ namespace InstallProvider
                     {
                         // remove default membership provider
                         XmlNode membershipNode =
-                            membershipsNode.SelectSingleNode(string.Format("add[@name='{0}']",
+                            membershipsNode.SelectSingleNode(string.Format(MembershipXPath,
                                                                             DefaultMembershipName));
                         if (membershipNode != null)
                             membershipsNode.RemoveChild(membershipNode);
@@ -403,7 +403,7 @@ namespace InstallProvider
                     {
                         // remove default role provider
                         XmlNode roleNode =
-                            rolesNode.SelectSingleNode(string.Format("add[@name='{0}']", DefaultRoleProviderName));
+                            rolesNode.SelectSingleNode(string.Format(RoleXPath, DefaultRoleProviderName));
                         if (roleNode != null)
                             rolesNode.RemoveChild(roleNode);
                     }
@@ -414,7 +414,7 @@ namespace InstallProvider
                     {
                         // remove default profile provider
                         XmlNode profileNode =
-                            profilesNode.SelectSingleNode(string.Format("add[@name='{0}']",
+                            profilesNode.SelectSingleNode(string.Format(ProfileXPath,
                                                                         DefaultProfileProviderName));
                         if (profileNode != null)
                             profilesNode.RemoveChild(profileNode);
