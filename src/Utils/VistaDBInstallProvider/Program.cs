@@ -33,7 +33,7 @@ namespace InstallProvider
         private const string PathSeparator = @"\";
 
 
-        private const string MachineConfigPathFomat = @"%WinDir%\Microsoft.Net\{0}\{1}\CONFIG\machine.config";
+        private const string MachineConfigPathFormat = @"%WinDir%\Microsoft.Net\{0}\{1}\CONFIG\machine.config";
 
         private const string DbProviderFactoriesXPath = @"system.data/DbProviderFactories";
         private const string DbProviderXPath = "add[@invariant='{0}']";
@@ -155,7 +155,7 @@ namespace InstallProvider
 
                 foreach (string framework in Frameworks)
                 {
-                    string configPath = string.Format(Environment.ExpandEnvironmentVariables(MachineConfigPathFomat), framework, provider.ImageRuntimeVersion);
+                    string configPath = string.Format(Environment.ExpandEnvironmentVariables(MachineConfigPathFormat), framework, provider.ImageRuntimeVersion);
                     if (!File.Exists(configPath))
                         continue;
 
@@ -355,7 +355,7 @@ namespace InstallProvider
 
             foreach (string framework in Frameworks)
             {
-                string configPath = string.Format(Environment.ExpandEnvironmentVariables(MachineConfigPathFomat), framework, provider.ImageRuntimeVersion);
+                string configPath = string.Format(Environment.ExpandEnvironmentVariables(MachineConfigPathFormat), framework, provider.ImageRuntimeVersion);
                 if (!File.Exists(configPath)) continue;
 
                 XmlDocument xmlDocument = new XmlDocument();
